@@ -15,6 +15,11 @@ namespace plugins
         private const string NAMESPACE = "http://www.abrasf.org.br/nfse.xsd";
         private const string CABECALHO = "<cabecalho xmlns=\"http://www.abrasf.org.br/nfse.xsd\" versao=\"2.02\"><versaoDados>2.02</versaoDados></cabecalho>";
         
+        static plugin_embras_pindamonhangaba()
+        {
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
+        }
+
         public void Versao(ref string versao)
         {
             versao = VERSAONOVA;
@@ -557,7 +562,7 @@ namespace plugins
                 {
                     if (servicoDest.CodigoCnae == 0)
                     {
-                        servicoDest.CodigoCnae = orig.ComplementoServicos[0].Servico.CodigoCnae;
+                        servicoDest.CodigoCnae = orig.ComplementoServicos[i].Servico.CodigoCnae;
                         servicoDest.CodigoCnaeSpecified = true;
                     }
                 }
