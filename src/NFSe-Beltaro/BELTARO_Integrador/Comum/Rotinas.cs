@@ -1,13 +1,14 @@
+using System;
 using System.IO;
 
 namespace nfsecomum
 {
     public static class Rotinas
     {
-        //----------------------- Caminho de um arquivo que acompanha o assembly (log, esquemas, configuracoes)
+        //----------------------- Caminho de um arquivo que acompanha o assembly (log, esquemas, configuracoes), mesmo quando o assembly roda de uma copia
         public static string Caminho(string arquivo)
         {
-            return Path.Combine(Path.GetDirectoryName(typeof(Rotinas).Assembly.Location), arquivo);
+            return Path.Combine(Path.GetDirectoryName(new Uri(typeof(Rotinas).Assembly.CodeBase).LocalPath), arquivo);
         }
 
         //----------------------- Resposta ABRASF de uma operacao que o integrador nao implementa

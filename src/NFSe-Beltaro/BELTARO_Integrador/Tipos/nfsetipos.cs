@@ -163,7 +163,6 @@ namespace nfsetipos
     public class tcInfDeclaracaoPrestacaoServico
     {
         public tcInfRps Rps;
-        [XmlElement(DataType = "date")]
         public DateTime Competencia;
         public tcDadosServico Servico;
         public tcIdentificacaoPrestador Prestador;
@@ -191,7 +190,6 @@ namespace nfsetipos
     public class tcInfRps
     {
         public tcIdentificacaoRps IdentificacaoRps;
-        [XmlElement(DataType = "date")]
         public DateTime DataEmissao;
         public sbyte Status;
         public tcIdentificacaoRps RpsSubstituido;
