@@ -41,7 +41,7 @@ namespace testes
             return Documento(xml).DocumentElement.LocalName;
         }
 
-        private static XmlDocument Documento(string xml)
+        public static XmlDocument Documento(string xml)
         {
             XmlDocument documento = new XmlDocument();
             documento.LoadXml(xml);

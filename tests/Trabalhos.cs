@@ -128,15 +128,22 @@ namespace testes
         public void ConsultarNfseDevolveANfseDaFaixaComSeusValores()
         {
             string numero = Emite();
+            string segunda = Emite();
             BeltaroConsultarNfseEnvio envio = Le<BeltaroConsultarNfseEnvio>("ConsultarNfse");
             envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = numero;
-            envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseFinal = numero;
+            envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseFinal = segunda;
             plugin.BeltaroConsultarNfse(envio, url, Certificado, ref resposta);
+            System.Xml.XmlNodeList notas = Documento(resposta).GetElementsByTagName("InfNfse", "*");
+            Assert.Equal(2, notas.Count);
+            Assert.Equal(segunda, notas[1]["Numero"].InnerText);
             Assert.Equal(numero, Texto(resposta, "Numero"));
             Assert.Equal("900.00", Texto(resposta, "BaseCalculo"));
             Assert.Equal("18.00", Texto(resposta, "ValorIss"));
             Assert.Equal("963.50", Texto(resposta, "ValorLiquidoNfse"));
             Assert.Equal("6209100", Texto(resposta, "CodigoCnae"));
+
+            nfse_embras.ConsultarNfseFaixaResposta listaVazia = new nfse_embras.ConsultarNfseFaixaResposta { Item = new nfse_embras.ConsultarNfseFaixaRespostaListaNfse() };
+            Assert.Empty(((ConsultarNfseFaixaRespostaListaNfse)new plugins.plugin_embras_pindamonhangaba().ConverteConsultarNfseResposta(listaVazia).Item).CompNfse);
         }
 
         [Fact]
@@ -169,10 +176,15 @@ namespace testes
             nfse_embras.ConsultarLoteRpsResposta respostaLote = new nfse_embras.ConsultarLoteRpsResposta();
             respostaLote.Situacao = 4;
             respostaLote.Item = new nfse_embras.ConsultarLoteRpsRespostaListaNfse { CompNfse = new[] { new nfse_embras.tcCompNfse { Nfse = new nfse_embras.tcNfse {
-                InfNfse = new nfse_embras.tcInfNfse { Numero = "7", CodigoVerificacao = "ABC123", PrestadorServico = new nfse_embras.tcDadosPrestador() } } } } };
+                InfNfse = new nfse_embras.tcInfNfse { Numero = "7", CodigoVerificacao = "ABC123", PrestadorServico = new nfse_embras.tcDadosPrestador() } } },
+                new nfse_embras.tcCompNfse { Nfse = new nfse_embras.tcNfse {
+                InfNfse = new nfse_embras.tcInfNfse { Numero = "8", CodigoVerificacao = "DEF456", PrestadorServico = new nfse_embras.tcDadosPrestador() } } } } };
             ConsultarLoteRpsResposta convertida = conversor.ConverteConsultarLoteRpsResposta(respostaLote, null);
             Assert.Equal(4, convertida.Situacao);
             Assert.Equal("ABC123", ((ConsultarLoteRpsRespostaListaNfse)convertida.Item).CompNfse[0].Nfse.InfNfse.CodigoVerificacao);
+            Assert.Equal("DEF456", ((ConsultarLoteRpsRespostaListaNfse)convertida.Item).CompNfse[1].Nfse.InfNfse.CodigoVerificacao);
+            ((nfse_embras.ConsultarLoteRpsRespostaListaNfse)respostaLote.Item).CompNfse = null;
+            Assert.Empty(((ConsultarLoteRpsRespostaListaNfse)conversor.ConverteConsultarLoteRpsResposta(respostaLote, null).Item).CompNfse);
 
             string processado = conversor.ConverteConsultarLoteRpsRespostaOrig("<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse>"
                 + "<Numero>7</Numero><CodigoVerificacao>ABC123</CodigoVerificacao><DataEmissao>2026-12-10</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps>"

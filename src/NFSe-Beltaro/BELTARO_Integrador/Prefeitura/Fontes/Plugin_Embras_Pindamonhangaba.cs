@@ -677,13 +677,17 @@ namespace plugins
             else if (orig.Item.GetType() == typeof(nfse_embras.ConsultarLoteRpsRespostaListaNfse))
             {
                 dest.Item = new ConsultarLoteRpsRespostaListaNfse();
-                tcCompNfse[] listaNfse = new tcCompNfse[1];
-                listaNfse[0] = new tcCompNfse();
                 nfse_embras.ConsultarLoteRpsRespostaListaNfse listaOrig = (nfse_embras.ConsultarLoteRpsRespostaListaNfse)orig.Item;
-                listaNfse[0].Nfse = new tcNfse();
-                listaNfse[0].Nfse.versao = "2.00";
-                listaNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                ConverteNfse(listaOrig.CompNfse[0].Nfse.InfNfse, listaNfse[0].Nfse.InfNfse);
+                nfse_embras.tcCompNfse[] compOrig = listaOrig.CompNfse ?? new nfse_embras.tcCompNfse[0];
+                tcCompNfse[] listaNfse = new tcCompNfse[compOrig.Length];
+                for (int i = 0; i < compOrig.Length; i++)
+                {
+                    listaNfse[i] = new tcCompNfse();
+                    listaNfse[i].Nfse = new tcNfse();
+                    listaNfse[i].Nfse.versao = "2.00";
+                    listaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    ConverteNfse(compOrig[i].Nfse.InfNfse, listaNfse[i].Nfse.InfNfse);
+                }
                 ((ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = listaNfse;
             }
 
@@ -742,13 +746,17 @@ namespace plugins
             if (orig.Item.GetType() == typeof(nfse_embras.ConsultarNfseFaixaRespostaListaNfse))
             {
                 dest.Item = new ConsultarNfseFaixaRespostaListaNfse();
-                tcCompNfse[] listaNfse = new tcCompNfse[1];
-                listaNfse[0] = new tcCompNfse();
                 nfse_embras.ConsultarNfseFaixaRespostaListaNfse listaOrig = (nfse_embras.ConsultarNfseFaixaRespostaListaNfse)orig.Item;
-                listaNfse[0].Nfse = new tcNfse();
-                listaNfse[0].Nfse.versao = "2.00";
-                listaNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                ConverteNfse(listaOrig.CompNfse[0].Nfse.InfNfse, listaNfse[0].Nfse.InfNfse);
+                nfse_embras.tcCompNfse[] compOrig = listaOrig.CompNfse ?? new nfse_embras.tcCompNfse[0];
+                tcCompNfse[] listaNfse = new tcCompNfse[compOrig.Length];
+                for (int i = 0; i < compOrig.Length; i++)
+                {
+                    listaNfse[i] = new tcCompNfse();
+                    listaNfse[i].Nfse = new tcNfse();
+                    listaNfse[i].Nfse.versao = "2.00";
+                    listaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    ConverteNfse(compOrig[i].Nfse.InfNfse, listaNfse[i].Nfse.InfNfse);
+                }
                 ((ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = listaNfse;
             }
 
