@@ -128,7 +128,13 @@ namespace testes
         public void ConsultarNfseDevolveANfseDaFaixaComSeusValores()
         {
             string numero = Emite();
-            string segunda = Emite();
+            BeltaroEnviarLoteRpsEnvio lote = Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps");
+            tcInfDeclaracaoPrestacaoServico semCpfCnpjNemCep = lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
+            semCpfCnpjNemCep.Rps.IdentificacaoRps.Numero = (++ultimoRps).ToString();
+            semCpfCnpjNemCep.Tomador.IdentificacaoTomador = null;
+            semCpfCnpjNemCep.Tomador.Endereco.Cep = null;
+            plugin.BeltaroEnviarLoteRps(lote, url, Certificado, ref resposta);
+            string segunda = Texto(ConsultaRps(ultimoRps.ToString()), "Numero");
             BeltaroConsultarNfseEnvio envio = Le<BeltaroConsultarNfseEnvio>("ConsultarNfse");
             envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = numero;
             envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseFinal = segunda;

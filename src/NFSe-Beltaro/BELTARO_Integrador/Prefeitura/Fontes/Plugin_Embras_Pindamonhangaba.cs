@@ -946,11 +946,17 @@ namespace plugins
             if (infOrig.Tomador != null)
             {
                 infDest.Tomador = new nfsetipos.tcDadosTomador();
-                infDest.Tomador.IdentificacaoTomador = new tcIdentificacaoTomador();
-                infDest.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
-                infDest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = infOrig.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_embras.ItemChoiceType.Cnpj ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
-                infDest.Tomador.IdentificacaoTomador.CpfCnpj.Item = infOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
-                infDest.Tomador.IdentificacaoTomador.InscricaoMunicipal = infOrig.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                if (infOrig.Tomador.IdentificacaoTomador != null)
+                {
+                    infDest.Tomador.IdentificacaoTomador = new tcIdentificacaoTomador();
+                    if (infOrig.Tomador.IdentificacaoTomador.CpfCnpj != null)
+                    {
+                        infDest.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
+                        infDest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = infOrig.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_embras.ItemChoiceType.Cnpj ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
+                        infDest.Tomador.IdentificacaoTomador.CpfCnpj.Item = infOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                    }
+                    infDest.Tomador.IdentificacaoTomador.InscricaoMunicipal = infOrig.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                }
                 infDest.Tomador.RazaoSocial = infOrig.Tomador.RazaoSocial;
 
                 if (infOrig.Tomador.Endereco != null)
@@ -972,7 +978,7 @@ namespace plugins
                     {
                         nfsecomum.Log.WriteLine("ERRO: Conversão do CodigoPais do Tomador.");
                     }
-                    infDest.Tomador.Endereco.Cep = infOrig.Tomador.Endereco.Cep.ToString();
+                    infDest.Tomador.Endereco.Cep = infOrig.Tomador.Endereco.Cep;
                 }
 
                 if (infOrig.Tomador.Contato != null)
