@@ -191,6 +191,9 @@ namespace testes
             Assert.Equal("DEF456", ((ConsultarLoteRpsRespostaListaNfse)convertida.Item).CompNfse[1].Nfse.InfNfse.CodigoVerificacao);
             ((nfse_embras.ConsultarLoteRpsRespostaListaNfse)respostaLote.Item).CompNfse = null;
             Assert.Empty(((ConsultarLoteRpsRespostaListaNfse)conversor.ConverteConsultarLoteRpsResposta(respostaLote, null).Item).CompNfse);
+            respostaLote.Situacao = 0;
+            respostaLote.Item = new nfse_embras.ListaMensagemRetorno { MensagemRetorno = new[] { new nfse_embras.tcMensagemRetorno { Codigo = "E4", Mensagem = "Lote não encontrado.", Correcao = "Confira o protocolo." } } };
+            Assert.Equal("E4", ((ListaMensagemRetorno)conversor.ConverteConsultarLoteRpsResposta(respostaLote, null).Item).MensagemRetorno[0].Codigo);
 
             string processado = conversor.ConverteConsultarLoteRpsRespostaOrig("<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse>"
                 + "<Numero>7</Numero><CodigoVerificacao>ABC123</CodigoVerificacao><DataEmissao>2026-12-10</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps>"

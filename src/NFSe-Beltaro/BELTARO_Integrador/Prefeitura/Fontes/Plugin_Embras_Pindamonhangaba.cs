@@ -667,6 +667,7 @@ namespace plugins
             if (orig.Item.GetType() == typeof(nfse_embras.ListaMensagemRetorno))
             {
                 dest.Item = new ListaMensagemRetorno();
+                ConverteListaMensagemRetorno((nfse_embras.ListaMensagemRetorno)orig.Item, (ListaMensagemRetorno)dest.Item);
             }
 
             if (orig.Item.GetType() == typeof(nfse_embras.ListaMensagemRetornoLote))
