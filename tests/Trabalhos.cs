@@ -85,6 +85,16 @@ namespace testes
             Assert.Equal("EnviarLoteRpsResposta", Raiz(resposta));
             Assert.Equal("E10", Texto(resposta, "Codigo"));
             Assert.Null(Texto(resposta, "Protocolo"));
+
+            BeltaroEnviarLoteRpsEnvio doisRps = Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps");
+            doisRps.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps = 2;
+            doisRps.EnviarLoteRpsEnvio.LoteRps.ListaRps = new[] { doisRps.EnviarLoteRpsEnvio.LoteRps.ListaRps[0], Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps").EnviarLoteRpsEnvio.LoteRps.ListaRps[0] };
+            doisRps.ComplementoServicos = new[] { doisRps.ComplementoServicos[0], doisRps.ComplementoServicos[0] };
+            foreach (tcDeclaracaoPrestacaoServico rps in doisRps.EnviarLoteRpsEnvio.LoteRps.ListaRps)
+                rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = (++ultimoRps).ToString();
+            plugin.BeltaroEnviarLoteRps(doisRps, url, Certificado, ref resposta);
+            Assert.Equal("A." + (ultimoRps - 1), Texto(resposta, "Protocolo"));
+            Assert.NotNull(Texto(ConsultaRps(ultimoRps.ToString()), "CodigoVerificacao"));
         }
 
         [Fact]

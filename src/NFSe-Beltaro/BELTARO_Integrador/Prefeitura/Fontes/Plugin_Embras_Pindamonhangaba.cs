@@ -337,7 +337,7 @@ namespace plugins
                 infDest.Servico = new nfse_embras.tcDadosServico();
                 nfse_embras.tcDadosServico servicoDest = infDest.Servico;
                 nfsetipos.tcDadosServico servicoOrig = infOrig.Servico;
-                infDest.Id = "rps";
+                infDest.Id = "rps" + (i + 1);
 
                 //----------------------- Rps
                 rpsDest.IdentificacaoRps = new nfse_embras.tcIdentificacaoRps();
@@ -499,7 +499,7 @@ namespace plugins
                 infDest.Servico = new nfse_embras.tcDadosServico();
                 nfse_embras.tcDadosServico servicoDest = infDest.Servico;
                 nfsetipos.tcDadosServico servicoOrig = infOrig.Servico;
-                infDest.Id = "rps";
+                infDest.Id = "rps" + (i + 1);
 
                 //----------------------- Rps
                 rpsDest.IdentificacaoRps = new nfse_embras.tcIdentificacaoRps();
