@@ -2,8 +2,6 @@ using nfsetipos;
 using System;
 using System.IO;
 using System.Xml;
-using System.Data;
-using System.Xml.Serialization;
 using System.Security.Cryptography.X509Certificates;
 
 namespace plugins
@@ -293,7 +291,6 @@ namespace plugins
                 wsProxy.ClientCertificates.Add(certificado);
             }
 
-            respostaWS = "";
             respostaWS = wsProxy.CancelarNfse(CABECALHO, xml);
             nfsecomum.Log.WriteLine("RESPOSTA\r\n" + respostaWS);
 
