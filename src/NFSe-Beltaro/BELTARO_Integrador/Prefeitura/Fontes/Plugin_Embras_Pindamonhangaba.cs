@@ -40,12 +40,12 @@ namespace plugins
             nfsecomum.Log.WriteLine("plugin_embras_pindamonhangaba BeltaroEnviarLoteRps " + VERSAO);
 
             //----------------------- Converte para ABRASF
-            nfse_embras.EnviarLoteRpsSincronoEnvio envio_ = ConverteEnviarLoteRpsSincronoEnvio(envio);
+            nfse_embras.EnviarLoteRpsSincronoEnvio envioEmbras = ConverteEnviarLoteRpsSincronoEnvio(envio);
 
             //----------------------- serializa para string
             Stream streamOut = new MemoryStream(512000);
             System.Xml.Serialization.XmlSerializer serializerOut = new System.Xml.Serialization.XmlSerializer(typeof(nfse_embras.EnviarLoteRpsSincronoEnvio));
-            serializerOut.Serialize(streamOut, envio_);
+            serializerOut.Serialize(streamOut, envioEmbras);
             streamOut.Seek(0, SeekOrigin.Begin);
             Byte[] dados = new Byte[streamOut.Length];
             streamOut.Read(dados, 0, (int)streamOut.Length);
@@ -150,13 +150,13 @@ namespace plugins
             nfsecomum.Log.WriteLine("plugin_embras_pindamonhangaba BeltaroConsultarNfseRps " + VERSAO);
 
             //----------------------- Converte para ABRASF
-            nfse_embras.ConsultarNfseRpsEnvio envio_ = ConverteConsultarNfseRpsEnvio(envio);
+            nfse_embras.ConsultarNfseRpsEnvio envioEmbras = ConverteConsultarNfseRpsEnvio(envio);
 
             //----------------------- serializa para string
             Stream streamOut = new MemoryStream(512000);
             //exportando para enviar
             System.Xml.Serialization.XmlSerializer serializerOut = new System.Xml.Serialization.XmlSerializer(typeof(nfse_embras.ConsultarNfseRpsEnvio));
-            serializerOut.Serialize(streamOut, envio_);
+            serializerOut.Serialize(streamOut, envioEmbras);
             streamOut.Seek(0, SeekOrigin.Begin);
             Byte[] dados = new Byte[streamOut.Length];
             streamOut.Read(dados, 0, (int)streamOut.Length);
@@ -193,13 +193,13 @@ namespace plugins
             nfsecomum.Log.WriteLine("plugin_embras_pindamonhangaba BeltaroConsultarNfse " + VERSAO);
 
             //----------------------- Converte para ABRASF
-            nfse_embras.ConsultarNfseFaixaEnvio envio_ = ConverteConsultarNfseEnvio(envio);
+            nfse_embras.ConsultarNfseFaixaEnvio envioEmbras = ConverteConsultarNfseEnvio(envio);
 
             //----------------------- serializa para string
             Stream streamOut = new MemoryStream(512000);
             //exportando para enviar
             System.Xml.Serialization.XmlSerializer serializerOut = new System.Xml.Serialization.XmlSerializer(typeof(nfse_embras.ConsultarNfseFaixaEnvio));
-            serializerOut.Serialize(streamOut, envio_);
+            serializerOut.Serialize(streamOut, envioEmbras);
             streamOut.Seek(0, SeekOrigin.Begin);
             Byte[] dados = new Byte[streamOut.Length];
             streamOut.Read(dados, 0, (int)streamOut.Length);
@@ -254,13 +254,13 @@ namespace plugins
 
 
             //----------------------- Converte para ABRASF
-            nfse_embras.CancelarNfseEnvio envio_ = ConverteCancelarNfseEnvio(envio);
+            nfse_embras.CancelarNfseEnvio envioEmbras = ConverteCancelarNfseEnvio(envio);
 
             //----------------------- serializa para string
             Stream streamOut = new MemoryStream(512000);
             //exportando para enviar
             System.Xml.Serialization.XmlSerializer serializerOut = new System.Xml.Serialization.XmlSerializer(typeof(nfse_embras.CancelarNfseEnvio));
-            serializerOut.Serialize(streamOut, envio_);
+            serializerOut.Serialize(streamOut, envioEmbras);
             streamOut.Seek(0, SeekOrigin.Begin);
             Byte[] dados = new Byte[streamOut.Length];
             streamOut.Read(dados, 0, (int)streamOut.Length);
