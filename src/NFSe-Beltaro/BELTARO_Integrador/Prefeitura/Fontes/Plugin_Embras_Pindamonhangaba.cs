@@ -1024,7 +1024,6 @@ namespace plugins
             {
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
-                XmlNodeList mensagens = null;
                 try
                 {
                     xmlDoc.LoadXml(respPref);
@@ -1035,7 +1034,7 @@ namespace plugins
                     xmlDoc.LoadXml(respPref);
                 }
 
-                mensagens = xmlDoc.GetElementsByTagName("MensagemRetorno", "*");
+                XmlNodeList mensagens = xmlDoc.GetElementsByTagName("MensagemRetorno", "*");
 
                 if (mensagens != null && mensagens.Count > 0)
                 {
@@ -1144,7 +1143,6 @@ namespace plugins
             {
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
-                XmlNodeList numeros = null;
                 try
                 {
                     xmlDoc.LoadXml(respPref);
@@ -1155,7 +1153,7 @@ namespace plugins
                     xmlDoc.LoadXml(respPref);
                 }
 
-                numeros = xmlDoc.GetElementsByTagName("Numero", "*");
+                XmlNodeList numeros = xmlDoc.GetElementsByTagName("Numero", "*");
 
                 if (numeros != null && numeros.Count > 0)
                 {
@@ -1191,9 +1189,8 @@ namespace plugins
             {
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
-                XmlNodeList numeros = null;
                 xmlDoc.LoadXml(respPref);
-                numeros = xmlDoc.GetElementsByTagName("Numero", "*");
+                XmlNodeList numeros = xmlDoc.GetElementsByTagName("Numero", "*");
 
                 if (numeros != null && numeros.Count > 0)
                 {
