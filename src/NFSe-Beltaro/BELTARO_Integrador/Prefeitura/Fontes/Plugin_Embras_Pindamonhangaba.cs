@@ -52,7 +52,7 @@ namespace plugins
             string xml = System.Text.Encoding.UTF8.GetString(dados);
             nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + xml);
 
-            //----------------------- Carrega xml em XmlDocuemnt
+            //----------------------- Carrega xml em XmlDocument
             System.Xml.XmlDocument oxml = new System.Xml.XmlDocument();
             oxml.LoadXml(xml);
 
@@ -163,7 +163,7 @@ namespace plugins
             string xml = System.Text.Encoding.UTF8.GetString(dados);
             nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + xml);
 
-            //----------------------- Carrega xml em XmlDocuemnt
+            //----------------------- Carrega xml em XmlDocument
             System.Xml.XmlDocument oxml = new System.Xml.XmlDocument();
             oxml.LoadXml(xml);
 
@@ -206,7 +206,7 @@ namespace plugins
             string xml = System.Text.Encoding.UTF8.GetString(dados);
             nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + xml);
 
-            //----------------------- Carrega xml em XmlDocuemnt
+            //----------------------- Carrega xml em XmlDocument
             System.Xml.XmlDocument oxml = new System.Xml.XmlDocument();
             oxml.LoadXml(xml);
 
@@ -267,7 +267,7 @@ namespace plugins
             string xml = System.Text.Encoding.UTF8.GetString(dados);
             nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + xml);
 
-            //----------------------- Carrega xml em XmlDocuemnt
+            //----------------------- Carrega xml em XmlDocument
             System.Xml.XmlDocument oxml = new System.Xml.XmlDocument();
             oxml.LoadXml(xml);
 
