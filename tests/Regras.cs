@@ -8,7 +8,7 @@ using Xunit;
 
 namespace testes
 {
-    //----------------------- Regras em que os trabalhos do plug-in se apoiam
+    //----------------------- Regras em que as operacoes do plug-in se apoiam
     public class Regras
     {
         private readonly plugin_embras_pindamonhangaba plugin = new plugin_embras_pindamonhangaba();

@@ -24,15 +24,15 @@ namespace testes
         }
     }
 
-    //----------------------- Um teste por trabalho, pelo IPluginSolucao, como o integrador chama o plug-in
-    public class Trabalhos : IClassFixture<Prefeitura>
+    //----------------------- Um teste por operacao do IPluginSolucao, como o integrador chama o plug-in
+    public class Operacoes : IClassFixture<Prefeitura>
     {
         private static int ultimoRps = 1000;
         private readonly nfsecomum.IPluginSolucao plugin = new plugins.plugin_embras_pindamonhangaba();
         private readonly string url;
         private string resposta = "";
 
-        public Trabalhos(Prefeitura prefeitura)
+        public Operacoes(Prefeitura prefeitura)
         {
             url = prefeitura.Url;
         }
